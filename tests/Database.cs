@@ -1,7 +1,11 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using SqlServerStandIn;
 using 小程序客服助手.DAL;
+using 小程序客服助手.DAL.Model;
+using 小程序客服助手.DAL.Realization;
 
 /// <summary>
 /// Starts the SQL Server stand-in once, in memory, on a free port, and points SqlHelper at it.
@@ -23,4 +27,14 @@ public static class Database
     }
 
     public static string NewName() => Guid.NewGuid().ToString("N").Substring(0, 12);
+
+    /// <summary>Registers a member with password "pwd" on machine MACID; returns its MID.</summary>
+    public static int NewMember(string MACID)
+    {
+        new MemberDAL().InsertUser(new MemberInfo { MName = NewName(), MPWD = "pwd", MQQ = "10001", MTel = "13800000000", MFormType = 1, MACID = MACID, MIP = "127.0.0.1" }, out int mid);
+        return mid;
+    }
+
+    public static object Scalar(string sql, params SqlParameter[] parameters) =>
+        SqlHelper.ExecuteScalar(SqlHelper.ConnectionString, CommandType.Text, sql, parameters);
 }
