@@ -168,7 +168,7 @@ namespace 小程序客服助手.DAL.Realization
             }
             catch (Exception e)
             {
-                Logger.ImportFileText(info.MName + "||Exception:" + e.Message, "error", "MemberDAL->InsertUser");
+                Logger.ImportFileText(info.MName + "||Exception:" + e.Message, "error", "MemberDAL->LoginMember");
                 minfo.MName = "登录账号时遇到了一个错误,请联系售后客服!";
             }
             return minfo;
