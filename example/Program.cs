@@ -12,7 +12,7 @@ var commer = new CommerDAL();
 var messages = new WxMsgPostDAL();
 string name = "user" + DateTime.Now.ToString("HHmmss"), machine = "PC-" + name, app = "wx-" + name;
 
-bool inserted = members.InsertUser(new MemberInfo { MName = name, MPWD = "secret", MQQ = "10001", MTel = "13800000000", MFormType = 1, MACID = machine, MIP = "10.0.0.8" }, out int mid);
+bool inserted = members.InsertUser(new MemberInfo { MName = name, MPWD = "secret", MQQ = "10001", MTel = "13800000000", MFormType = 1, MACID = machine, MIP = "127.0.0.1" }, out int mid);
 Console.WriteLine($"InsertUser: {inserted}, MID {mid}");
 MemberInfo login = members.LoginMember(new MemberInfo { MName = name, MPWD = "secret", MACID = machine });
 Console.WriteLine($"LoginMember: MID {login.MID}, MName {login.MName}");

@@ -138,17 +138,17 @@ namespace SqlServerStandIn
             var results = new List<StatementResult>();
             Dictionary<string, object> variables = null;
             var parameters = new List<Parameter>();
-            byte done = 0xFD;
+            bool rpc = type == 0x03;
+            Exception error = null;
             try
             {
-                if (type == 0x01)
+                if (!rpc)
                 {
                     string sql = Encoding.Unicode.GetString(message, (int)r.BaseStream.Position, message.Length - (int)r.BaseStream.Position);
                     lock (engine) engine.Run(sql, new Dictionary<string, object>(), results);
                 }
                 else
                 {
-                    done = 0xFE;
                     ushort nameLength = r.ReadUInt16();
                     string procedure = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "?") : new string(r.ReadChars(nameLength));
                     r.ReadUInt16(); // option flags
@@ -170,11 +170,22 @@ namespace SqlServerStandIn
                             variables = engine.Call(procedure, arguments, results);
                     }
                 }
-                WriteResults(w, results, done == 0xFE ? (byte)0xFF : done);
-                if (done == 0xFE)
-                {
-                    w.Write((byte)0x79); w.Write(0); // RETURNSTATUS
-                }
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+            WriteResults(w, results, rpc ? (byte)0xFF : (byte)0xFD);
+            if (error != null)
+            {
+                string text = error.Message, server = "stand-in";
+                w.Write((byte)0xAA); w.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * server.Length + 1 + 4));
+                w.Write(50000); w.Write((byte)1); w.Write((byte)16);
+                w.Write((ushort)text.Length); w.Write(text.ToCharArray()); WriteBVarChar(w, server); w.Write((byte)0); w.Write(1);
+            }
+            else if (rpc)
+            {
+                w.Write((byte)0x79); w.Write(0); // RETURNSTATUS
                 for (int i = 0; i < parameters.Count; i++)
                 {
                     if (!parameters[i].Output)
@@ -184,17 +195,8 @@ namespace SqlServerStandIn
                     WriteColumnType(w, parameters[i].Kind);
                     WriteValue(w, parameters[i].Kind, variables[parameters[i].Name.ToLowerInvariant()]);
                 }
-                WriteDone(w, done, 0, 0, 0);
             }
-            catch (Exception e)
-            {
-                WriteResults(w, results, done == 0xFE ? (byte)0xFF : done);
-                string text = e.Message, server = "stand-in";
-                w.Write((byte)0xAA); w.Write((ushort)(4 + 1 + 1 + 2 + 2 * text.Length + 1 + 2 * server.Length + 1 + 4));
-                w.Write(50000); w.Write((byte)1); w.Write((byte)16);
-                w.Write((ushort)text.Length); w.Write(text.ToCharArray()); WriteBVarChar(w, server); w.Write((byte)0); w.Write(1);
-                WriteDone(w, done, DoneError, 0, 0);
-            }
+            WriteDone(w, rpc ? (byte)0xFE : (byte)0xFD, error != null ? DoneError : (byte)0, 0, 0);
         }
 
         static object ReadValue(BinaryReader r, out char kind)
