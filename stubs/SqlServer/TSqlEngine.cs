@@ -197,15 +197,14 @@ namespace SqlServerStandIn
                     }
                     result.Names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
                     result.Rows = new List<object[]>();
-                    string[] declared = null;
+                    // declared types (INT, DATETIME, NVARCHAR); expressions are typed by their values below
+                    string[] declared = Enumerable.Range(0, reader.FieldCount).Select(reader.GetDataTypeName).ToArray();
                     while (reader.Read())
                     {
-                        declared = declared ?? Enumerable.Range(0, reader.FieldCount).Select(reader.GetDataTypeName).ToArray();
                         var row = new object[reader.FieldCount];
                         reader.GetValues(row);
                         result.Rows.Add(row);
                     }
-                    declared = declared ?? Enumerable.Range(0, reader.FieldCount).Select(reader.GetDataTypeName).ToArray();
                     result.Kinds = declared.Select((type, column) =>
                         type.ToUpperInvariant().Contains("INT") || result.Rows.Any(r => r[column] is long) ? 'i'
                         : type.ToUpperInvariant().Contains("DATE") ? 'd' : 's').ToArray();
