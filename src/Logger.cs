@@ -33,17 +33,23 @@ public class Logger
                 {
                     Directory.CreateDirectory(sPath);
                 }
-                // Serializes appends from concurrent pool threads to the same hourly file. Any
-                // exception is swallowed.
+                // Serializes appends from concurrent pool threads to the same hourly file. The
+                // mutex is released even when the write throws; any exception is swallowed.
                 Mx.WaitOne();
-                using (var fs = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Write))
+                try
                 {
-                    using (var wr = new StreamWriter(fs, Chart))
+                    using (var fs = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Write))
                     {
-                        wr.WriteLine("\n\r" + FunType + "==" + DateTime.Now.ToString("mm:ss") + "==" + param);
+                        using (var wr = new StreamWriter(fs, Chart))
+                        {
+                            wr.WriteLine("\n\r" + FunType + "==" + DateTime.Now.ToString("mm:ss") + "==" + param);
+                        }
                     }
                 }
-                Mx.ReleaseMutex();
+                finally
+                {
+                    Mx.ReleaseMutex();
+                }
                 Event.Reset();
             }
             catch {; }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -24,6 +25,20 @@ public class LoggerTests
         Logger.ImportFileText("日志 line", logType, "LoggerTests");
         Assert.True(Logged(logType, "LoggerTests=="));
         Assert.EndsWith("==日志 line" + Environment.NewLine, File.ReadAllText(HourFile(logType)));
+    }
+
+    [Fact]
+    public void ImportFileText_releases_the_log_after_a_write_fails()
+    {
+        // A folder stands where this hour's file of the log type would be, so opening it throws.
+        string broken = "test-" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(HourFile(broken));
+        Logger.ImportFileText("lost", broken, "LoggerTests");
+        Thread.Sleep(300);
+        // Writes on any other thread wait for this mutex: the failed write must not keep it.
+        Mutex mutex = (Mutex)typeof(Logger).GetField("Mx", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.True(mutex.WaitOne(1000));
+        mutex.ReleaseMutex();
     }
 
     [Fact]

@@ -51,6 +51,12 @@ public class MemberDALTests
         Assert.Equal(0, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = "wrong", MPWD = "new" }));
         Assert.Equal(1, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = "pwd", MPWD = "new" }));
         Assert.Equal("new", Database.Scalar("SELECT [MPWD] FROM [dbo].[tblMembers] WHERE [MID]=@MID", new SqlParameter("@MID", SqlDbType.Int) { Value = mid }));
+
+        // Passwords as long as the column allows, both as the new one and as the old one.
+        string longer = "密码" + new string('p', 40);
+        Assert.Equal(1, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = "new", MPWD = longer }));
+        Assert.Equal(longer, Database.Scalar("SELECT [MPWD] FROM [dbo].[tblMembers] WHERE [MID]=@MID", new SqlParameter("@MID", SqlDbType.Int) { Value = mid }));
+        Assert.Equal(1, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = longer, MPWD = "pwd" }));
     }
 
     [Fact]
@@ -58,8 +64,9 @@ public class MemberDALTests
     {
         int mid = Database.NewMember(Database.NewName());
         string wxid = Database.NewName();
-        Assert.True(dal.InsertUserConfig(new UserConfigInfo { WXID = wxid, M_ID = mid, AppName = "Shop", AccessTokenKey = "key", AccessTokenUrl = "https://token.example", APPID = "app", APPSECRET = "secret" }));
+        Assert.True(dal.InsertUserConfig(new UserConfigInfo { WXID = wxid, M_ID = mid, AppName = "Shop", AccessTokenKey = "key", AccessTokenUrl = "https://token.example", APPID = "app", APPSECRET = "secret", AutoReplay = "您好" }));
         UserConfigInfo config = new CommerDAL().SelectUserConfig(mid, wxid);
+        Assert.Equal("您好", Database.Scalar("SELECT [AutoReplay] FROM [dbo].[tblUserConfig] WHERE [UCID]=@UCID", new SqlParameter("@UCID", SqlDbType.Int) { Value = config.UCID }));
 
         config.AppName = "Shop 2";
         config.GetUserInfoUrl = "https://user.example";

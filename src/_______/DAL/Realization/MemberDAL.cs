@@ -54,7 +54,7 @@ namespace 小程序客服助手.DAL.Realization
             try
             {
                 string sql = @"INSERT INTO [dbo].[tblUserConfig]([WXID],[M_ID],[AppName],[AccessTokenKey] ,[AccessTokenUrl],[APPID] ,[APPSECRET],[GetUserInfoUrl],[AutoReplay]) 
-                                VALUES  (@WXID,@M_ID,@AppName,@AccessTokenKey,@AccessTokenUrl,@APPIDs,@APPSECRET,@GetUserInfoUrl,@GetUserInfoUrl)";
+                                VALUES  (@WXID,@M_ID,@AppName,@AccessTokenKey,@AccessTokenUrl,@APPIDs,@APPSECRET,@GetUserInfoUrl,@AutoReplay)";
                 SqlParameter[] paras = new SqlParameter[] { 
                 new SqlParameter("@WXID",SqlDbType.VarChar,100){Value=info.WXID },
                 new SqlParameter("@M_ID",SqlDbType.Int){Value=info.M_ID },
@@ -63,7 +63,8 @@ namespace 小程序客服助手.DAL.Realization
                 new SqlParameter("@APPIDs",SqlDbType.VarChar,100){Value=info.APPID},
                 new SqlParameter("@APPSECRET",SqlDbType.VarChar,100){Value=info.APPSECRET},
                 new SqlParameter("@AccessTokenUrl",SqlDbType.VarChar){Value=info.AccessTokenUrl},
-                new SqlParameter("@GetUserInfoUrl",SqlDbType.VarChar){Value=string.Empty }
+                new SqlParameter("@GetUserInfoUrl",SqlDbType.VarChar){Value=string.Empty },
+                new SqlParameter("@AutoReplay",SqlDbType.VarChar){Value=info.AutoReplay ?? string.Empty }
                 };
 
                 var Index = SqlHelper.ExecuteNonQuery(SqlHelper.ConnectionString, CommandType.Text, sql, paras);
@@ -209,8 +210,8 @@ namespace 小程序客服助手.DAL.Realization
                 // checked against the same member row.
                 string sql = "UPDATE [dbo].[tblMembers] SET [MPWD] =@MPWD WHERE [MID]=@MID and MPWD=@OldMPWD";
                 SqlParameter[] paras = new SqlParameter[] { 
-                new SqlParameter("@MPWD",SqlDbType.VarChar,30){Value=info.MPWD },
-                new SqlParameter("@OldMPWD",SqlDbType.VarChar,15){Value=info.MName },
+                new SqlParameter("@MPWD",SqlDbType.NVarChar,100){Value=info.MPWD },
+                new SqlParameter("@OldMPWD",SqlDbType.NVarChar,100){Value=info.MName },
                 new SqlParameter("@MID",SqlDbType.Int){Value=info.MID }
                 };
 

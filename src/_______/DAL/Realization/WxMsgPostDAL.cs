@@ -49,11 +49,11 @@ namespace 小程序客服助手.DAL.Realization
         /// <summary>
         /// Polling call: NowMaxID is the highest id the caller already has, and maxID returns the
         /// new high-water mark to pass in next time. An exception returns the rows read so far with
-        /// maxID 0.
+        /// maxID left at NowMaxID.
         /// </summary>
         public List<WxMsgPostInfo> SelectWxMsgPostList(string WXID, int MID, int NowMaxID, out int maxID)
         {
-            maxID = 0;
+            maxID = NowMaxID;
             List<WxMsgPostInfo> lst = new List<WxMsgPostInfo>();
             try
             {
