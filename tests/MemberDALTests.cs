@@ -52,7 +52,7 @@ public class MemberDALTests
         Assert.Equal(1, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = "pwd", MPWD = "new" }));
         Assert.Equal("new", Database.Scalar("SELECT [MPWD] FROM [dbo].[tblMembers] WHERE [MID]=@MID", new SqlParameter("@MID", SqlDbType.Int) { Value = mid }));
 
-        // Passwords as long as the column allows, both as the new one and as the old one.
+        // A password of over 30 characters, Chinese included, as the new one and then as the old one.
         string longer = "密码" + new string('p', 40);
         Assert.Equal(1, dal.UpdateMemberPWD(new MemberInfo { MID = mid, MName = "new", MPWD = longer }));
         Assert.Equal(longer, Database.Scalar("SELECT [MPWD] FROM [dbo].[tblMembers] WHERE [MID]=@MID", new SqlParameter("@MID", SqlDbType.Int) { Value = mid }));
