@@ -8,7 +8,7 @@ using System.Threading;
 /// </summary>
 public class Logger
 {
-    private static Encoding Chart = new UTF8Encoding(false);
+    private static Encoding Charset = new UTF8Encoding(false);
     private static Mutex Mx = new Mutex();
     private static AutoResetEvent Event = new AutoResetEvent(false);
     private static String PathBase = AppDomain.CurrentDomain.BaseDirectory;
@@ -40,7 +40,7 @@ public class Logger
                 {
                     using (var fs = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Write))
                     {
-                        using (var wr = new StreamWriter(fs, Chart))
+                        using (var wr = new StreamWriter(fs, Charset))
                         {
                             wr.WriteLine("\n\r" + FunType + "==" + DateTime.Now.ToString("mm:ss") + "==" + param);
                         }
