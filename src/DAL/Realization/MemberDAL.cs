@@ -92,7 +92,6 @@ namespace 小程序客服助手.DAL.Realization
                 // @Flag is an output parameter, so the procedure reports the login outcome through
                 // it rather than through a result column.
                 SqlParameter paraS = new SqlParameter("@Flag", SqlDbType.Int) { Direction = ParameterDirection.Output };
-                paraS.Direction = ParameterDirection.Output;
 
                 SqlParameter[] paras = new SqlParameter[] { 
                 new SqlParameter("@MName",SqlDbType.NVarChar,50){Value=info.MName },
@@ -215,8 +214,7 @@ namespace 小程序客服助手.DAL.Realization
                 new SqlParameter("@MID",SqlDbType.Int){Value=info.MID }
                 };
 
-                var Index = SqlHelper.ExecuteNonQuery(SqlHelper.ConnectionString, CommandType.Text, sql, paras);
-                return Index;
+                return SqlHelper.ExecuteNonQuery(SqlHelper.ConnectionString, CommandType.Text, sql, paras);
             }
             catch (Exception e)
             {

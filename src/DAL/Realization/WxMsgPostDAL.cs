@@ -32,9 +32,7 @@ namespace 小程序客服助手.DAL.Realization
 
                 // This returns the procedure's affected-row count as reported by ADO.NET. If the
                 // procedure uses SET NOCOUNT ON, the count is -1 even on success.
-                var Result = SqlHelper.ExecuteNonQuery(
-                    SqlHelper.ConnectionString, CommandType.StoredProcedure, "SPInsertWxMsgPost", paras);
-                return Result;
+                return SqlHelper.ExecuteNonQuery(SqlHelper.ConnectionString, CommandType.StoredProcedure, "SPInsertWxMsgPost", paras);
             }
             catch (Exception e)
             {
@@ -154,7 +152,6 @@ namespace 小程序客服助手.DAL.Realization
         public string CheckCustomUsersUrl(string WXID, int MID, string UserOpenID)
         {
             string Url = string.Empty;
-            List<WxMsgPostInfo> lst = new List<WxMsgPostInfo>();
             try
             {
                 SqlParameter[] paras = new SqlParameter[]{
