@@ -76,7 +76,7 @@ namespace 小程序客服助手.DAL.Realization
                         // Messages from today show only the time, older ones only the date. For
                         // example, 14:05 today shows as "14:05" and the same time on an earlier
                         // day shows as "2023.03.01"-style text.
-                        info.CreateTime = dt.Date == DateTime.Now.Date ? dt.ToString("HH:mm") : dt.ToString("yyyy.MM.dd");
+                        info.CreateTime = dt.Date == DateTime.Now.Date ? dt.ToString("HH:mm") : dt.ToString(GlobalObject.shtDateFormat);
                         info.WMID = Index.IsDBNull(6) ? 0 : Index.GetInt32(6);
                         lst.Add(info);
                     }
@@ -131,7 +131,7 @@ namespace 小程序客服助手.DAL.Realization
                             SendType = Index.IsDBNull(6) ? 0 : Index.GetInt32(6),
                             Content = Index.IsDBNull(7) ? string.Empty : Index.GetString(7),
                             MsgId = Index.IsDBNull(8) ? string.Empty : Index.GetString(8),
-                            CreateTime = Index.IsDBNull(9) ? string.Empty : Index.GetDateTime(9).ToString("yyyy-MM-dd HH:mm:ss"),
+                            CreateTime = Index.IsDBNull(9) ? string.Empty : Index.GetDateTime(9).ToString(GlobalObject.dateFormat),
                             WMID = Index.IsDBNull(10) ? 0 : Index.GetInt32(10)
                         };                        
                         msglst.Add(info);
@@ -327,7 +327,7 @@ namespace 小程序客服助手.DAL.Realization
                             SendType=Index.IsDBNull(6) ? 0 : Index.GetInt32(6),
                             Content = Index.IsDBNull(7) ? string.Empty : Index.GetString(7),
                             MsgId = Index.IsDBNull(8) ? string.Empty : Index.GetString(8),
-                            CreateTime = Index.IsDBNull(9) ? string.Empty : Index.GetDateTime(9).ToString("yyyy-MM-dd HH:mm:ss"),
+                            CreateTime = Index.IsDBNull(9) ? string.Empty : Index.GetDateTime(9).ToString(GlobalObject.dateFormat),
                             WMID = Index.IsDBNull(10) ? 0 : Index.GetInt32(10)
                         };                        
                         msglst.Add(info);
